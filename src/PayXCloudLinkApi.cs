@@ -453,6 +453,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
                     response.ProviderTxnRef = "TRAN " + terminalDataResponse?.data?.Response?.Transaction?.lszSTAN;
                     response.ReceiptText = ExtractReceiptText(terminalDataResponse?.data?.Response?.Transaction
                         ?.ReceiptData);
+                    OnPrintReceipt(response.ReceiptText, argument.IsRecovery);
                     response.PrintOnTerminal = PrintOnTerminal;
                     OnLog($"Response is Complete.Elapsed ms:{stopWatch.Elapsed.TotalMilliseconds}",argument.IsRecovery);
                     ShowStatus(response);
