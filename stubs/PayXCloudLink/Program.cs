@@ -101,10 +101,10 @@ namespace PayXCloudLink.StandIn
                 else
                     reply = Reply(context.Request.HttpMethod + " " + function, body, ref statusCode);
             }
-            catch (JsonException ex)
+            catch (Exception ex)
             {
                 statusCode = 400;
-                reply = new {error = "The body is not JSON: " + ex.Message};
+                reply = new {error = "The request could not be read: " + ex.Message};
             }
 
             _output.WriteLine($"{context.Request.HttpMethod} /{function} -> {statusCode}");
