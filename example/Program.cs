@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using Newtonsoft.Json.Linq;
 using WelraRix.Eftpos.Base;
-using WelraRix.Eftpos.PayXCloudLink;
 
 namespace WelraRix.Eftpos.PayXCloudLink.Example
 {

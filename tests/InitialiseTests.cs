@@ -13,6 +13,16 @@ namespace WelraRix.Eftpos.PayXCloudLink.Tests
             MerchantId = "1", MaxWaitPollSeconds = 1, PollIntervalMs = 20
         };
 
+        //A loopback URL on a port that nothing listens on now.
+        internal static string FreeLoopbackUrl()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint) listener.LocalEndpoint).Port;
+            listener.Stop();
+            return $"http://127.0.0.1:{port}/";
+        }
+
         [Fact]
         public void Initialise_AcceptsValidSettings_AndNamesEachMissingOne()
         {
@@ -32,12 +42,7 @@ namespace WelraRix.Eftpos.PayXCloudLink.Tests
         [Fact]
         public void Purchase_WithNoServiceListening_SaysNoResponseWasReceived()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint) listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            var response = new PayXCloudLinkController($"http://127.0.0.1:{port}/", ValidSettings())
+            var response = new PayXCloudLinkController(FreeLoopbackUrl(), ValidSettings())
                 .Purchase(10m, 0m, 0m, "TXN-CLOSED", 1);
 
             Assert.True(response.HasError);

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using PayXCloudLink.StandIn;
 using WelraRix.Eftpos.Base;
 using Xunit;
@@ -14,7 +12,7 @@ namespace WelraRix.Eftpos.PayXCloudLink.Tests
     //Each test goes through PayXCloudLinkController, as the point of sale does, against its own stand-in service.
     public class JobTests : IDisposable
     {
-        private readonly string _url;
+        private readonly string _url = InitialiseTests.FreeLoopbackUrl();
         private readonly StringWriter _terminalOutput = new StringWriter();
         private readonly CloudLinkStandIn _standIn;
         private readonly EftposControllerBase.SettingsObj _settings = InitialiseTests.ValidSettings();
@@ -24,10 +22,6 @@ namespace WelraRix.Eftpos.PayXCloudLink.Tests
 
         public JobTests()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _url = $"http://127.0.0.1:{((IPEndPoint) listener.LocalEndpoint).Port}/";
-            listener.Stop();
             _standIn = new CloudLinkStandIn(_url, "test-key", "T1000", TextWriter.Synchronized(_terminalOutput));
             _standIn.Start();
         }
