@@ -402,7 +402,8 @@ namespace WelraRix.Eftpos.PayXCloudLink
 
                 if (!argument.RunQueryTransaction && dataSessionId != argument.IbisTxnRef)
                 {
-
+                    //The terminal still holds another transaction: its outcome is not this one's.
+                    success = null;
                     OnLog("Transactionfound (" + dataSessionId + ") does not match the transaction we are looking for " + argument.IbisTxnRef, argument.IsRecovery);
                     ShowStatus(response, $"Trying to retrieve transaction: {argument.IbisTxnRef}. Currently not found.");
                     OnLog("Setting timeout on and continuing to call in loop.",argument.IsRecovery);
@@ -544,7 +545,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
         private IbisResponse Execute(RestRequest request, string function, bool isRecovery)
         {
            
-            var baseUri = new Uri(new Uri(BaseUrl), "/" + function);
+            var baseUri = new Uri(new Uri(BaseUrl.TrimEnd('/') + "/"), function);
             var client = new RestClient
             {
                 BaseUrl = baseUri,

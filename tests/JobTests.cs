@@ -51,9 +51,11 @@ namespace WelraRix.Eftpos.PayXCloudLink.Tests
         }
 
         [Fact]
-        public void Purchase_OverTheCardLimit_IsDeclined()
+        public void Purchase_OverTheCardLimit_IsDeclined_NotGivenThePreviousSalesOutcome()
         {
-            var response = Controller().Purchase(999m, 0m, 1.01m, "TXN-2", 1);
+            var controller = Controller();
+            controller.Purchase(10m, 0m, 0m, "TXN-1", 1);
+            var response = controller.Purchase(999m, 0m, 1.01m, "TXN-2", 1);
 
             Assert.Equal(eTransactionOutcome.TransactionFailure, response.TransactionOutcome);
             Assert.Contains("DECLINED", response.ErrorMsg);

@@ -54,6 +54,7 @@ namespace PayXCloudLink.StandIn
         private readonly TextWriter _output;
         private readonly Dictionary<string, Txn> _txns = new Dictionary<string, Txn>();
         private readonly Dictionary<string, string> _sessions = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> _pending = new Dictionary<string, string>();
         private int _lastStan;
 
         public CloudLinkStandIn(string url, string apiKey, string serial, TextWriter output)
@@ -130,13 +131,16 @@ namespace PayXCloudLink.StandIn
                         Surcharge = Cents(body["surcharge"]),
                         Stan = ++_lastStan
                     };
-                    _sessions[serial] = transId;
+                    //While the terminal still holds an earlier transaction, it picks up the new one a poll late.
+                    (_sessions.ContainsKey(serial) ? _pending : _sessions)[serial] = transId;
                     return new {status = "OK"};
                 case "POST getTerminalData":
                     if (serial != _serial)
                         return new {status = "OK", data = new {Response = new {ErrMessage = "Terminal not responding", StatusCode = 408}}};
                     _sessions.TryGetValue(serial, out var sessionId);
                     var response = sessionId == null ? new {StatusText = "READY"} : Poll(_txns[sessionId]);
+                    if (_pending.TryGetValue(serial, out var next) && _pending.Remove(serial))
+                        _sessions[serial] = next;
                     return new {status = "OK", data = new {SessionId = sessionId, Response = response}};
                 case "POST querytransaction":
                     return transId != null && _txns.TryGetValue(transId, out var txn)
