@@ -139,7 +139,7 @@ namespace PayXCloudLink.StandIn
                         return new {status = "OK", data = new {Response = new {ErrMessage = "Terminal not responding", StatusCode = 408}}};
                     _sessions.TryGetValue(serial, out var sessionId);
                     var response = sessionId == null ? new {StatusText = "READY"} : Poll(_txns[sessionId]);
-                    if (_pending.TryGetValue(serial, out var next) && _pending.Remove(serial))
+                    if (_pending.Remove(serial, out var next))
                         _sessions[serial] = next;
                     return new {status = "OK", data = new {SessionId = sessionId, Response = response}};
                 case "POST querytransaction":
