@@ -272,7 +272,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
                 else if (!IsValidBaseUrl())
                 {
                     validationMsgs.AppendLine(
-                        $"The url for PayX CloudLink ({BaseUrl}) appears to be invalid.".ToString());
+                        $"The url for PayX CloudLink ({BaseUrl}) appears to be invalid.");
                 }
 
                 if (string.IsNullOrWhiteSpace(ApiKey))
