@@ -614,7 +614,6 @@ namespace WelraRix.Eftpos.PayXCloudLink
                     sb.AppendLine();
             }
 
-            WebUtility.HtmlDecode(sb.ToString());
             return WebUtility.HtmlDecode(sb.ToString());
         }
 
