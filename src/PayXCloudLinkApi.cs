@@ -147,9 +147,9 @@ namespace WelraRix.Eftpos.PayXCloudLink
                 var response = ExecutePostRequest(request, "getTerminalData",isRecovery);
                 if (response.HasError)
                 {
-                    var temp = new PayX.TerminalDataResponse();
-                    temp.SetErrMessage(response.ErrorMsg);
-                    return temp;
+                    var errorResponse = new PayX.TerminalDataResponse();
+                    errorResponse.SetErrMessage(response.ErrorMsg);
+                    return errorResponse;
                 }
 
                 var terminalDataResponse =
