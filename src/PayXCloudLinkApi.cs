@@ -152,9 +152,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
                     return errorResponse;
                 }
 
-                var terminalDataResponse =
-                    JsonConvert.DeserializeObject<PayX.TerminalDataResponse>(response.RawJsonResponse);
-                return terminalDataResponse;
+                return JsonConvert.DeserializeObject<PayX.TerminalDataResponse>(response.RawJsonResponse);
             }
             catch (Exception ex)
             {
@@ -181,9 +179,7 @@ namespace WelraRix.Eftpos.PayXCloudLink
                     return new PayX.Response{ErrMessage = ibisResponse.ErrorMsg};
                 }
 
-                var queryTransactionResponse =
-                    JsonConvert.DeserializeObject<PayX.Response>(ibisResponse.RawJsonResponse);
-                return queryTransactionResponse;
+                return JsonConvert.DeserializeObject<PayX.Response>(ibisResponse.RawJsonResponse);
             }
             catch (Exception ex)
             {
@@ -335,10 +331,9 @@ namespace WelraRix.Eftpos.PayXCloudLink
 
         public bool IsValidBaseUrl()
         {
-            var isValidUrl = Uri.TryCreate(BaseUrl, UriKind.Absolute, out var result) &&
-                             (result.Scheme == Uri.UriSchemeHttp ||
-                              result.Scheme == Uri.UriSchemeHttps);
-            return isValidUrl;
+            return Uri.TryCreate(BaseUrl, UriKind.Absolute, out var result) &&
+                   (result.Scheme == Uri.UriSchemeHttp ||
+                    result.Scheme == Uri.UriSchemeHttps);
         }
 
         public enum eDuplicateReceiptText
